@@ -1,0 +1,237 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using Allabex.Repmaker;
+using Allabex.Repmaker.Src.WordCommon;
+using System.IO;
+using Allabex.Repmaker.RepmakerEnum;
+using Allabex.Repmaker.Src.DataLayer;
+using Allabex.Repmaker.InputData;
+using ReportPool.Core.Common;
+using Allabex.WCF.RepmakerService.Common;
+using Allabex.WCF.RepmakerService.Client;
+using Allabex.WCF.Common;
+using System.Runtime.Remoting.Messaging;
+using System.Collections;
+using System.Diagnostics;
+
+namespace ReportPool.Core.Dispatcher.Tasks
+{
+    class ServiceTask: AbstractTask
+    {
+        static System.Collections.Hashtable hashtable;
+
+        public ServiceTask(TaskTemplate template)
+            : base(template)
+        {
+
+        }
+        
+
+	    public override void Execute()
+	    {
+             StartTime = DateTime.Now;
+             ChangeStatus(ReportStatus.STARTING);
+           
+            CallRepmakerService callRepmakerService = new CallRepmakerService(StartReport);
+            callRepmakerService.BeginInvoke(this, new AsyncCallback(FinishedGeneration), null);	    
+	    }
+
+         private static ITask StartReport(ITask task)
+         {
+
+            try
+            {
+                Repmaker repmaker;
+                repmaker = new Repmaker();
+                if (task.repMode.ToLower() == "excel") repmaker.reportType = 1; 
+                if (task.repMode.ToLower() == "openoffice") repmaker.reportType = 2;
+                if (task.repMode.ToLower() == "textfile") repmaker.reportType = 3;
+                if (task.repMode.ToLower() == "html") repmaker.reportType = 4;
+                ReportParams reportParams = new ReportParams()
+                {
+                    RepType = 1,
+                    SqlTemplate = task.ReportTemplateQuery,
+                    SqlData = task.ReportDataQuery,
+                    SqlNastr = task.UserSettingsQuery,
+                    TemplateID = task.ReportTemplateQuery,
+                    DBConnection = task.ConnectionString
+                   
+                };
+
+                if (!string.IsNullOrEmpty(task.ReportUserTemplate))
+                {
+                    if (File.Exists(task.ReportUserTemplate))
+                    {
+                        reportParams.TemplateUserFile = File.ReadAllBytes(task.ReportUserTemplate);
+                    }
+                    else
+                    {
+
+                        task.Path = new List<string>() {"#TEMPLATE_DAMAGED"};
+                        return task;
+                    }
+                }
+               
+                 task.ChangeStatus(ReportStatus.CONNECTING);
+                ReportMaker reportMaker = null;
+                List<string> path;
+                StringBuilder protocol;
+     
+                try
+                {
+
+                        ConnectionParams connectionParams = new ConnectionParams(DispatcherSettings.Current.ServiceIP, DispatcherSettings.Current.ServicePort);
+
+                        using (reportMaker = new ReportMaker(connectionParams))
+                        {
+                            if (hashtable == null)
+                            {
+                                hashtable = new Hashtable();
+                            }
+
+                            hashtable.Add(task.ID, reportMaker);
+                            task.ChangeStatus(ReportStatus.REMOTE_EXECUTING);
+
+                            reportMaker.ReportGenerated += delegate(object sender, CallbackEventArgs args)
+                            {
+                                task.ChangeStatus(args.ReportStatus);
+                            };
+
+                            path = reportMaker.GenerateReport(reportParams, DispatcherSettings.Current.WorkDir, out protocol);
+                            
+                        }
+
+                        task.Path = path;
+                        task.Protocol = protocol;
+                }
+                catch (Exception exception)
+                {
+                    string message = "Критическая ошибка при работе с сервисом:";
+                    Logger.Error(message, exception);
+                    task.ProtocolAppend(message, exception.Message);
+                    if (reportMaker == null)
+                    {
+                        task.Path = new List<string>() { ReportStatus.NOT_CONNECTED.ToString() };
+                        task.ChangeStatus(ReportStatus.ERROR);
+                    }
+                    else
+                    {
+                        if (task.Status != ReportStatus.CANCELED)
+                        {
+                            task.ChangeStatus(ReportStatus.ERROR);
+                        }
+
+                    }
+                }
+
+                task.FinishTime = DateTime.Now;
+            }
+            catch (Exception exception)
+            {
+                string message = "Критическая ошибка при генерации отчета (repmaker.dll):";
+                Logger.Error(message, exception);
+                task.ProtocolAppend(message, exception.Message);
+                task.ChangeStatus(ReportStatus.ERROR);
+            }
+
+            return task;
+         }
+
+         private static void FinishedGeneration(IAsyncResult ar)
+         {
+             var result = ar as AsyncResult;
+
+             if (result == null)
+             {
+                 Trace.WriteLine("Не удалось получить результат выполнения задачи.");
+                 throw new ApplicationException("Не удалось получить результат выполнения задачи.");
+             }
+
+             var del = (CallRepmakerService)result.AsyncDelegate;
+
+             if (del == null)
+             {
+                 Trace.WriteLine("Не удалось получить результат выполнения задачи.");
+                 throw new ApplicationException("Не удалось получить результат выполнения задачи.");
+             }
+
+
+             ITask task = del.EndInvoke(ar);
+
+             if (task == null)
+             {
+                 Trace.WriteLine("Не удалось получить результат выполнения задачи.");
+                 throw new ApplicationException("Не удалось получить результат выполнения задачи.");
+             }
+
+             if (task.Status == ReportStatus.CANCELED)
+                 return;
+             
+             if (task.Status != ReportStatus.ERROR)
+             {
+                 task.ChangeStatus(ReportStatus.DONE);
+             }
+
+         }
+
+         public override void Stop()
+         {
+             FinishTime = DateTime.Now;
+             CallRepmaker callRepmaker = new CallRepmaker(StopReport);
+             callRepmaker.BeginInvoke(this, new AsyncCallback(CanceledGeneration), null);
+         }
+
+         private static ITask StopReport(ITask task)
+         {
+             ReportMaker reportMaker = (ReportMaker)hashtable[task.ID];
+
+             if (reportMaker != null)
+             {
+                 try
+                 {
+                     reportMaker.BreakReportGenerating();
+                     
+                     //Защита от дурака. Удаляем результат отмененой задачи.
+                     if (!string.IsNullOrEmpty(task.ReportDataQuery))
+                     {
+                         task.ProtocolAppend(">>> Операция отменена пользователем.", "");
+
+                         task.Path = new List<string>() { "" };
+
+                         task.ChangeStatus(ReportStatus.CANCELED);
+                     }
+
+
+                 }
+                 catch
+                 {
+                 }
+                 reportMaker = null;
+                 hashtable.Remove(task.ID);
+             }
+
+
+             return task;
+         }
+
+         private static void CanceledGeneration(IAsyncResult ar)
+         {
+             
+         }
+
+         public static void StopAllTask()
+         {
+             if (hashtable == null) return;
+
+             ICollection ic = hashtable.Keys;
+
+             foreach (Guid id in ic)
+             {
+                 ReportMaker reportMaker = (ReportMaker)hashtable[id];
+                 reportMaker.BreakReportGenerating();
+                 reportMaker = null;
+             }
+         }
+    }
+}
