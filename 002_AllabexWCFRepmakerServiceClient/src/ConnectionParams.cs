@@ -79,5 +79,14 @@ namespace Allabex.WCF.RepmakerService.Client
                 m_TimeOut = value;
             }
         }
+
+        public System.ServiceModel.Channels.Binding Binding { get; set; }
+
+        public String VirtualPage { get; set; }
+
+        public String AddressAsString
+        {
+            get { return String.Format("net.tcp://{0}:{1}/{2}", Server, Port, VirtualPage); }
+        }
     }
 }

@@ -31,7 +31,7 @@ namespace Allabex.WCF.RepmakerService.Client.Repmaker {
             base.Channel.Disconnect();
         }
         
-        public System.Collections.Generic.Dictionary<string, byte[]>[] GenerateReport(out string protocol, Allabex.Repmaker.ReportParams reportParams) {
+        public System.Collections.Generic.Dictionary<string, byte[]>[] GenerateReport(out string protocol, Allabex.WCF.RepmakerService.Common.ReportParams reportParams) {
             return base.Channel.GenerateReport(out protocol, reportParams);
         }
         

@@ -220,7 +220,7 @@ namespace ReportPool.Core.Dispatcher
                 if (task == null)
                     throw new ApplicationException("Ошибка разбора полученной задачи, задача не инициализирована.");
 
-                if (task.Command == ReportCommand.GENERATE)
+                if (task.Command == ReportCommand.ADD)
                 {
                     Trace.WriteLine("PoolDispatcher>>> Получена команда на постановку задачи в очередь...");
                     TaskTemplate taskTemplate = new TaskTemplate(task.ConnectionString,

@@ -5,13 +5,9 @@ using System.Threading;
 using Microsoft.ApplicationBlocks.Data;
 using System.Data;
 using Allabex.Repmaker;
-using Allabex.Repmaker.Src.WordCommon;
 using Allabex.Repmaker.RepmakerEnum;
-using Allabex.Repmaker.Src.DataLayer;
-using Allabex.Repmaker.InputData;
 using System.IO;
 using ReportPool.Core.Common;
-using ReportPool.Core.DB;
 
 
 
@@ -53,7 +49,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
             DropStatusChangedMessage(this);
         }
 
-        public void ProtocolAppend(string str, string append)
+        public void ProtocolAppend(string str, string append = null)
         {
             Protocol.AppendLine(str);
             if (!string.IsNullOrEmpty(append))

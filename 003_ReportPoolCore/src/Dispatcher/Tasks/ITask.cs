@@ -44,7 +44,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
         StringBuilder Protocol { get; set; }
         void Execute();
         void ChangeStatus(ReportStatus reportStatus);
-        void ProtocolAppend(string str, string append);
+        void ProtocolAppend(string str, string append = null);
         Repmaker Repmaker { get; set; }
         string NameReport { get; set; }
         /// <summary>

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Allabex.Repmaker;
-using Allabex.Repmaker.Src.WordCommon;
 using System.IO;
 using Allabex.Repmaker.RepmakerEnum;
-using Allabex.Repmaker.Src.DataLayer;
-using Allabex.Repmaker.InputData;
 using ReportPool.Core.Common;
 using Allabex.WCF.RepmakerService.Common;
 using Allabex.WCF.RepmakerService.Client;
@@ -63,7 +60,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
                 {
                     if (File.Exists(task.ReportUserTemplate))
                     {
-                        reportParams.TemplateUserFile = File.ReadAllBytes(task.ReportUserTemplate);
+                        reportParams.TemplateFile = File.ReadAllBytes(task.ReportUserTemplate);
                     }
                     else
                     {

@@ -1,7 +1,5 @@
-using Allabex.Repmaker.Common;
-using Allabex.Repmaker.InputData;
+using ReportPool.Core.Common;
 using Allabex.Repmaker;
-using Allabex.Repmaker.Src.WordCommon;
 using Allabex.Repmaker.RepmakerEnum;
 
 
