@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading;
+using ReportPool.Core.Common;
+using ReportPool.Core.Dispatcher.Tasks;
 using ReportPool.Core;
 using ReportPool.Core.Dispatcher;
 using Xunit;
@@ -25,6 +28,35 @@ namespace Tests
             Environment.CurrentDirectory = folder;
             File.WriteAllText(Config.FileName, ini);
             return Reload();
+        }
+
+        public static readonly string SampleTemplate = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleTemplate.xml");
+
+        /// <summary>
+        /// Adds the task to PoolDispatcher, runs it and waits until it is DONE, ERROR or CANCELED;
+        /// whileRunning is called with the task once it reports the status given.
+        /// </summary>
+        public static ITask Run(TaskTemplate template, ReportStatus when = ReportStatus.ADDED, Action<ITask> whileRunning = null)
+        {
+            ManualResetEventSlim finished = new ManualResetEventSlim();
+            EventHandler<TaskEvent> handler = (sender, e) =>
+            {
+                if (e.Task.ID != template.ID) return;
+                if (e.Task.Status == when && whileRunning != null) whileRunning(e.Task);
+                if (e.Task.Status == ReportStatus.DONE || e.Task.Status == ReportStatus.ERROR || e.Task.Status == ReportStatus.CANCELED) finished.Set();
+            };
+            PoolDispatcher.Instance.ReportStatusChanged += handler;
+            try
+            {
+                ITask task = PoolDispatcher.Instance.Add(template);
+                PoolDispatcher.Instance.Execute(task);
+                Assert.True(finished.Wait(TimeSpan.FromSeconds(120)), "the task did not end");
+                return task;
+            }
+            finally
+            {
+                PoolDispatcher.Instance.ReportStatusChanged -= handler;
+            }
         }
 
         public static DispatcherSettings Reload()

@@ -78,7 +78,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
 			{
 				Logger.Error("Критическая ошибка при запросе из БД данных для отчёта:", ex);
 				task.ProtocolAppend("Критическая ошибка при запросе из БД данных для отчёта:", ex.Message);
-				task.ChangeStatus(ReportStatus.ERROR);
+				if (task.Status != ReportStatus.CANCELED) task.ChangeStatus(ReportStatus.ERROR);
 				return task;
 			}
 
@@ -276,9 +276,9 @@ namespace ReportPool.Core.Dispatcher.Tasks
 						int firstIndex = task.ReportTemplateQuery.IndexOf("'");
 						int lastIndex = task.ReportTemplateQuery.LastIndexOf("'");
 						task.ProtocolAppend("Критическая ошибка при запросе шаблона из Базы Данных:", "Ошибка в структуре шаблона " + task.ReportTemplateQuery.Substring(firstIndex, lastIndex - firstIndex + 1));
-						task.ChangeStatus(ReportStatus.ERROR);
 						task.Path = new List<string> { "#TEMPLATE_DAMAGED" };
 						task.FinishTime = DateTime.Now;
+						task.ChangeStatus(ReportStatus.ERROR);
 						return null;
 					}
 
@@ -316,13 +316,13 @@ namespace ReportPool.Core.Dispatcher.Tasks
 			if (bTemplErr)
 			{
 				task.ProtocolAppend(string.Format("Критическая ошибка при обработке шаблона '{0}'!", ((nTemplGet == 1) ? task.ReportUserTemplate : task.ReportSystemTemplate)));
-				task.ChangeStatus(ReportStatus.ERROR);
 				task.Path = new List<string> { "#TEMPLATE_DAMAGED" };
 				task.FinishTime = DateTime.Now;
 				if (oCellConv.ErrorsCount > 0)
 				{
 					task.ProtocolAppend("Протокол загрузки шаблона из файла:", oCellConv.Errors);
 				}
+				task.ChangeStatus(ReportStatus.ERROR);
 				return null;
 			}
 
