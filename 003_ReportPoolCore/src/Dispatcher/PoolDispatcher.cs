@@ -191,7 +191,7 @@ namespace ReportPool.Core.Dispatcher
                 }
                 catch (SocketException socketException)
                 {
-                    if (socketException.ToString().IndexOf("WSACancelBlockingCall") == -1)
+                    if (socketException.SocketErrorCode != SocketError.Interrupted)
                     {
                         MessageBox.Show(socketException.ToString(), "Ошибка",
                                  MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -224,7 +224,7 @@ namespace ReportPool.Core.Dispatcher
                 {
                     Trace.WriteLine("PoolDispatcher>>> Получена команда на постановку задачи в очередь...");
                     TaskTemplate taskTemplate = new TaskTemplate(task.ConnectionString,
-                        task.ReportDataQuery, task.ReportUserTemplate, task.ReportTemplateQuery, task.UserSettings,
+                        task.ReportDataQuery, task.ReportUserTemplate, task.ReportTemplateQuery, task.UserSettings ?? "#" + task.UserSettingsQuery,
                         task.ID, "Excel");
 
                    var workTask = Add(taskTemplate);
@@ -277,8 +277,7 @@ namespace ReportPool.Core.Dispatcher
         {
             try
             {
-                string host = Dns.GetHostName();
-                string ipAddress = Dns.GetHostEntry(host).AddressList[0].ToString();
+                string ipAddress = DispatcherSettings.Current.ServerIP;
                 IPAddress ip = IPAddress.Parse(ipAddress);
 
                 server = new TcpListener(ip, DispatcherSettings.Current.ServerPort);

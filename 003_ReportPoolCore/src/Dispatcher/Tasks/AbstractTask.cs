@@ -105,6 +105,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
 
         public event EventHandler<TaskEvent> StatusChanged;
 
+        [System.Xml.Serialization.XmlIgnore]
         public Thread ThreadReport { get; set; }
 
         public virtual void Stop()

@@ -153,8 +153,8 @@ namespace ReportPool.Core.Dispatcher.Tasks
 
 						if (response.Status == ReportStatus.DONE || response.Status == ReportStatus.ERROR)
 						{
-							ChangeStatus(response.Status);
 							Path = response.Path;
+							ChangeStatus(response.Status);
 						}
 						stream.Close();
 					}
