@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using ReportPool.Core.Common;
 using ReportPool.Core.Dispatcher;
@@ -16,10 +14,7 @@ namespace Tests
         [Fact]
         public void A_task_sent_to_the_listener_runs_there_and_comes_back_with_its_path()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = TestSettings.FreePort();
             TestSettings.Use("[General]\nWorkMode=Local\nWorkDirectory=out\n[Task_TCP]\nServer=127.0.0.1\nLimit=2\nPort=" + port + "\n");
             PoolDispatcher.Instance.StartTCPListener();
             try

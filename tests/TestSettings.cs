@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using ReportPool.Core.Common;
@@ -57,6 +59,15 @@ namespace Tests
             {
                 PoolDispatcher.Instance.ReportStatusChanged -= handler;
             }
+        }
+
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public static DispatcherSettings Reload()
