@@ -19,7 +19,7 @@ namespace ReportPool.Core
             lock (syncRoot)
             {
                 List<string> lines = ReadLines();
-                int index = FindKey(lines, section, key, out int sectionEnd);
+                int index = FindKey(lines, section, key, out _);
                 return index < 0 ? defaultValue : lines[index].Substring(lines[index].IndexOf('=') + 1).Trim();
             }
         }
