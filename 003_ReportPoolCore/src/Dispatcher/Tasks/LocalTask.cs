@@ -192,6 +192,9 @@ namespace ReportPool.Core.Dispatcher.Tasks
 				throw new ApplicationException("Не удалось получить результат выполнения задачи.");
 			}
 
+			if (task.Status == ReportStatus.CANCELED)
+				return;
+
 			if (task.Status != ReportStatus.ERROR)
 			{
 				task.ChangeStatus(ReportStatus.DONE);
