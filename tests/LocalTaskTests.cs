@@ -19,12 +19,8 @@ namespace Tests
         {
             TestSettings.Use("[General]\nWorkMode=Local\nWorkDirectory=out\n");
             List<ReportStatus> statuses = new List<ReportStatus>();
-            EventHandler<TaskEvent> record = (sender, e) => { lock (statuses) statuses.Add(e.Task.Status); };
-            PoolDispatcher.Instance.ReportStatusChanged += record;
-
             ITask task = TestSettings.Run(new TaskTemplate(TestSettings.Database, "select 'row ' || n as name from generate_series(1, 3) n",
-                "", TestSettings.SampleTemplate, "", "#", "textfile", "sample"));
-            PoolDispatcher.Instance.ReportStatusChanged -= record;
+                "", TestSettings.SampleTemplate, "", "#", "textfile", "sample"), statuses: statuses);
 
             Assert.Equal(new[] { ReportStatus.WAITING, ReportStatus.STARTING, ReportStatus.QUERING, ReportStatus.EXECUTING, ReportStatus.DONE }, statuses.ToArray());
             string report = File.ReadAllText(Assert.Single(task.Path));

@@ -25,12 +25,8 @@ namespace Tests
             {
                 TestSettings.Use("[General]\nWorkMode=Service\nWorkDirectory=out\n[Task_Service]\nServer=localhost\nPort=" + port + "\n");
                 List<ReportStatus> statuses = new List<ReportStatus>();
-                EventHandler<TaskEvent> record = (sender, e) => { lock (statuses) statuses.Add(e.Task.Status); };
-                PoolDispatcher.Instance.ReportStatusChanged += record;
-
                 ITask task = TestSettings.Run(new TaskTemplate(TestSettings.Database, "select 'served ' || n as name from generate_series(1, 2) n",
-                    "", "", "", "#select 1 as k", "textfile", "service"));
-                PoolDispatcher.Instance.ReportStatusChanged -= record;
+                    "", "", "", "#select 1 as k", "textfile", "service"), statuses: statuses);
 
                 Assert.Equal(new[] { ReportStatus.WAITING, ReportStatus.STARTING, ReportStatus.CONNECTING, ReportStatus.REMOTE_EXECUTING,
                     ReportStatus.QUERING, ReportStatus.EXECUTING, ReportStatus.DONE }, statuses.ToArray());

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -36,14 +37,16 @@ namespace Tests
 
         /// <summary>
         /// Adds the task to PoolDispatcher, runs it and waits until it is DONE, ERROR or CANCELED;
-        /// whileRunning is called with the task once it reports the status given.
+        /// whileRunning is called with the task once it reports the status given; statuses gets
+        /// each status the task reports.
         /// </summary>
-        public static ITask Run(TaskTemplate template, ReportStatus when = ReportStatus.ADDED, Action<ITask> whileRunning = null)
+        public static ITask Run(TaskTemplate template, ReportStatus when = ReportStatus.ADDED, Action<ITask> whileRunning = null, List<ReportStatus> statuses = null)
         {
             ManualResetEventSlim finished = new ManualResetEventSlim();
             EventHandler<TaskEvent> handler = (sender, e) =>
             {
                 if (e.Task.ID != template.ID) return;
+                if (statuses != null) lock (statuses) statuses.Add(e.Task.Status);
                 if (e.Task.Status == when && whileRunning != null) whileRunning(e.Task);
                 if (e.Task.Status == ReportStatus.DONE || e.Task.Status == ReportStatus.ERROR || e.Task.Status == ReportStatus.CANCELED) finished.Set();
             };
