@@ -12,7 +12,7 @@ namespace Microsoft.ApplicationBlocks.Data
         /// </summary>
         public static DataSet ExecuteDataset(string connectionString, CommandType commandType, string commandText, int commandTimeout)
         {
-            using (NpgsqlConnection connection = new NpgsqlConnection(connectionString))
+            using (NpgsqlConnection connection = CreateConnection(connectionString))
             using (NpgsqlDataAdapter adapter = new NpgsqlDataAdapter(CreateCommand(connection, commandType, commandText, commandTimeout)))
             {
                 DataSet dataSet = new DataSet();
@@ -23,11 +23,20 @@ namespace Microsoft.ApplicationBlocks.Data
 
         public static int ExecuteNonQuery(string connectionString, CommandType commandType, string commandText, int commandTimeout)
         {
-            using (NpgsqlConnection connection = new NpgsqlConnection(connectionString))
+            using (NpgsqlConnection connection = CreateConnection(connectionString))
             {
                 connection.Open();
                 return CreateCommand(connection, commandType, commandText, commandTimeout).ExecuteNonQuery();
             }
+        }
+
+        /// <summary>
+        /// The code opens no transaction, but Mono's WCF leaves one as Transaction.Current on the threads that
+        /// open its channels; a command enlisted in it would make a failed command break the next one.
+        /// </summary>
+        private static NpgsqlConnection CreateConnection(string connectionString)
+        {
+            return new NpgsqlConnection(new NpgsqlConnectionStringBuilder(connectionString) { Enlist = false }.ConnectionString);
         }
 
         private static NpgsqlCommand CreateCommand(NpgsqlConnection connection, CommandType commandType, string commandText, int commandTimeout)
