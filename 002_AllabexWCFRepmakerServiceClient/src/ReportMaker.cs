@@ -9,6 +9,7 @@ using Allabex.WCF.RepmakerService.Common;
 using Allabex.WCF.RepmakerService.Client.Repmaker;
 using Allabex.WCF.Common;
 using Allabex.Repmaker;
+using ReportParams = Allabex.WCF.RepmakerService.Common.ReportParams;
 
 namespace Allabex.WCF.RepmakerService.Client
 {
@@ -31,11 +32,12 @@ namespace Allabex.WCF.RepmakerService.Client
 
         public void OnGenerateReport(CallbackEventArgs args)
         {
-            if (this.ReportGenerated != null)
-                lock (ReportGenerated)
+            CallbackEventHandler reportGenerated = this.ReportGenerated;
+            if (reportGenerated != null)
+                lock (reportGenerated)
                 {
                     if (this.ReportGenerated != null)
-                        ReportGenerated(this, args);
+                        reportGenerated(this, args);
                 }
         }
         public void OnConnectionAction(ConnectionEventArgs args)
@@ -43,20 +45,22 @@ namespace Allabex.WCF.RepmakerService.Client
             switch (args.Action)
             {
                 case ConnectionAction.Connected:
-                    if (ClientConnected != null)
-                        lock (ClientConnected)
+                    ConnectionEventHandler clientConnected = ClientConnected;
+                    if (clientConnected != null)
+                        lock (clientConnected)
                         {
                             if (ClientConnected != null)
-                                ClientConnected(this, args);
+                                clientConnected(this, args);
                         }
                     break;
 
                 case ConnectionAction.Disconnected:
-                    if (ClientDisconnected != null)
-                        lock (ClientDisconnected)
+                    ConnectionEventHandler clientDisconnected = ClientDisconnected;
+                    if (clientDisconnected != null)
+                        lock (clientDisconnected)
                         {
                             if (ClientDisconnected != null)
-                                ClientDisconnected(this, args);
+                                clientDisconnected(this, args);
                         }
                     break;
             }
@@ -85,6 +89,8 @@ namespace Allabex.WCF.RepmakerService.Client
             }
             catch (Exception e)
             {
+                if (proxy != null)
+                    proxy.Abort();
                 throw new ConnectionException(string.Format("Не удалось установить соединение с сервисом генерации отчетов: {0}", address), e);
             }
         }
@@ -220,7 +226,7 @@ namespace Allabex.WCF.RepmakerService.Client
                         proxy.Disconnect();
                         proxy.Close();
                     }
-                    catch (Exception) { }
+                    catch (Exception) { proxy.Abort(); }
                 }
 
                 disposed = true;

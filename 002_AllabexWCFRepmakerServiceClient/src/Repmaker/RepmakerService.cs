@@ -4,6 +4,7 @@ namespace Allabex.WCF.RepmakerService.Client.Repmaker
     using Allabex.WCF.RepmakerService.Common;
     using Allabex.WCF.Common;
     using Allabex.Repmaker;
+    using ReportParams = Allabex.WCF.RepmakerService.Common.ReportParams;
 
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "3.0.0.0")]
     [System.ServiceModel.ServiceContractAttribute(Namespace = "http://allabex.ru", ConfigurationName = "Repmaker.IRepmakerService", SessionMode = System.ServiceModel.SessionMode.Required, CallbackContract = typeof(IRepmakerServiceCallback))]    

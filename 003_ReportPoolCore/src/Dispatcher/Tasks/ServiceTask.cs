@@ -6,6 +6,7 @@ using System.IO;
 using Allabex.Repmaker.RepmakerEnum;
 using ReportPool.Core.Common;
 using Allabex.WCF.RepmakerService.Common;
+using ReportParams = Allabex.WCF.RepmakerService.Common.ReportParams;
 using Allabex.WCF.RepmakerService.Client;
 using Allabex.WCF.Common;
 using System.Runtime.Remoting.Messaging;
