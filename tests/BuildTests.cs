@@ -8,6 +8,7 @@ using Allabex.WCF.RepmakerService.Common;
 using ReportPool.Core;
 using ReportPool.Core.Common;
 using ReportPool.Core.Dispatcher;
+using ReportPool.Core.Dispatcher.Tasks;
 using Xunit;
 
 namespace Tests
@@ -44,6 +45,11 @@ namespace Tests
             Assert.Equal(2000, settings.ServicePort);
             Assert.Equal("1", Config.ReadValue("general", "other", ""));
             Assert.StartsWith("; kept", File.ReadAllText(Config.FileName));
+
+            new DispatcherSettings { WorkMode = TaskType.TCP_TASK, WorkDir = "other\\", BufferSize = 100, Limit = 1, ServerPort = 3000, ServicePort = 3001 }.Save();
+            settings = TestSettings.Reload();
+            Assert.Equal(TaskType.TCP_TASK, settings.WorkMode);
+            Assert.Equal(3001, settings.ServicePort);
         }
 
         [Fact]
@@ -69,6 +75,11 @@ namespace Tests
 
             Exception error = Assert.Throws<Exception>(() => Utilities.Deserialize(file + ".missing", typeof(ReportParams)));
             Assert.Contains(file + ".missing", error.Message);
+
+            TCPTask task = new TCPTask(new TaskTemplate("Host=localhost", "select '" + new string('x', 5000) + "'", "", "", "", "#", "excel", "bytes"));
+            byte[] bytes = Utilities.GetBytes(task);
+            Assert.Equal((byte)'>', bytes[bytes.Length - 1]);
+            Assert.Equal(task.ID, ((TCPTask)Utilities.Deserialize(bytes, typeof(TCPTask), bytes.Length)).ID);
         }
 
         [Fact]

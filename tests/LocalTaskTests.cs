@@ -33,6 +33,7 @@ namespace Tests
         [InlineData("damaged.xml", "", "")]
         [InlineData("", "six.xml", "")]
         [InlineData("", "", "select * from no_such_table where name = 'sample'")]
+        [InlineData("", "", "select * from no_such_table")]
         public void A_damaged_or_missing_template_ends_in_error(string userTemplate, string systemTemplate, string templateQuery)
         {
             TestSettings.Use("[General]\nWorkDirectory=out\n");
@@ -108,6 +109,28 @@ namespace Tests
             Assert.Equal(ReportStatus.CANCELED, task.Status);
             Assert.Equal(new[] { "" }, task.Path);
             Assert.False(Directory.Exists("out\\"));
+        }
+
+        [Fact]
+        public void Stop_after_the_report_is_done_aborts_no_other_work()
+        {
+            TestSettings.Use("[General]\nWorkDirectory=out\n");
+            ITask task = TestSettings.Run(new TaskTemplate(TestSettings.Database, "select 1", "", TestSettings.SampleTemplate, "", "#", "excel", "done"));
+            int aborted = 0;
+            using (CountdownEvent others = new CountdownEvent(8))
+            {
+                for (int i = 0; i < 8; i++)
+                    ThreadPool.QueueUserWorkItem(_ =>
+                    {
+                        try { Thread.Sleep(2000); }
+                        catch (ThreadAbortException) { Interlocked.Increment(ref aborted); }
+                        finally { others.Signal(); }
+                    });
+                Thread.Sleep(300);
+                PoolDispatcher.Instance.Stop(task);
+                Assert.True(others.Wait(TimeSpan.FromSeconds(30)));
+            }
+            Assert.Equal(0, aborted);
         }
     }
 }

@@ -108,6 +108,29 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void A_service_task_sends_its_report_mode_and_its_ID_can_run_again()
+        {
+            int port = TestSettings.FreePort();
+            ServiceHost host = new ServiceHost(typeof(FilesService));
+            host.AddServiceEndpoint(typeof(IRepmakerService), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + port + "/RepmakerService");
+            host.Open();
+            try
+            {
+                TestSettings.Use("[General]\nWorkMode=Service\nWorkDirectory=out\n[Task_Service]\nServer=localhost\nPort=" + port + "\n");
+                FilesService.Reply = new[] { new Dictionary<string, byte[]> { { "report.txt", new byte[1] } } };
+                TaskTemplate template = new TaskTemplate(TestSettings.Database, "select 1", "", "", "", "#", "textfile", "again");
+
+                Assert.Equal(ReportStatus.DONE, TestSettings.Run(template).Status);
+                Assert.Equal(3, FilesService.Received.RepType);
+                Assert.Equal(ReportStatus.DONE, TestSettings.Run(template).Status);
+            }
+            finally
+            {
+                host.Abort();
+            }
+        }
+
         /// <summary>
         /// Answers GenerateReport with the files the test sets.
         /// </summary>
@@ -116,6 +139,8 @@ namespace Tests
         {
             public static Dictionary<string, byte[]>[] Reply;
 
+            public static ReportParams Received;
+
             public bool Connect(ClientInfo clientInfo) { return true; }
 
             public void Disconnect() { }
@@ -123,6 +148,7 @@ namespace Tests
             public Dictionary<string, byte[]>[] GenerateReport(out string protocol, ReportParams reportParams)
             {
                 protocol = "";
+                Received = reportParams;
                 return Reply;
             }
 

@@ -47,9 +47,8 @@ namespace ReportPool.Core.Common
             
             using (MemoryStream output = new MemoryStream())
             {
-                // Copies totalBytes + 1 bytes, so totalBytes must be at most sourceBuffer.Length -
-                // 1 or Write throws; for a 100-byte buffer the largest allowed value is 99.
-                output.Write(sourceBuffer, 0, totalBytes + 1);
+                // Copies the first totalBytes bytes, the count actually received.
+                output.Write(sourceBuffer, 0, totalBytes);
                 return Deserialize(output, objectType);
             }
         }
@@ -120,10 +119,8 @@ namespace ReportPool.Core.Common
         {
             using (MemoryStream stream = Serialize(task))
             {
-                // GetBuffer returns the stream's whole internal array, which can be longer than
-                // the XML written; bytes past the stream's Length are zeros, and readers must
-                // allow for them.
-                byte[] bytes = stream.GetBuffer();
+                // ToArray returns just the XML written, without the stream's unused capacity.
+                byte[] bytes = stream.ToArray();
                 return bytes;
             }
         }
@@ -143,15 +140,16 @@ namespace ReportPool.Core.Common
         public static string ReadRegisrty(string key)
         {
             string val = "";
-            // Both keys are opened writable, which needs write access to HKLM; if that is refused,
-            // OpenSubKey throws rather than returning null.
-            RegistryKey localMachine = Registry.LocalMachine.OpenSubKey("Software", true);
+            // Both keys are opened read-only, as only a read is needed, and closed once read.
+            RegistryKey localMachine = Registry.LocalMachine.OpenSubKey("Software");
             if(localMachine != null)
             {
-                RegistryKey registryKey = localMachine.OpenSubKey("AllaBex", true);
+                RegistryKey registryKey = localMachine.OpenSubKey("AllaBex");
+                localMachine.Close();
                 if (registryKey != null)
                 {
                     object obj = registryKey.GetValue(key);
+                    registryKey.Close();
                     // A missing value gives null; a value that is not a string makes this cast
                     // throw.
                     val = (string)obj;

@@ -158,18 +158,18 @@ namespace ReportPool.Core.Dispatcher
         public void Save()
         {
             Config.WriteValue("General", "WorkMode",
-                              _dispatcherSettings.WorkMode == TaskType.TCP_TASK ? "TCP"
-                              : (_dispatcherSettings.WorkMode == TaskType.SERVICE_TASK ? "Service" : "Local"));
-            Config.WriteValue("General", "OpenAfterGenerate", _dispatcherSettings.OpenAfterGenerate.ToString());
-            Config.WriteValue("General", "WorkDirectory", _dispatcherSettings.WorkDir);
+                              this.WorkMode == TaskType.TCP_TASK ? "TCP"
+                              : (this.WorkMode == TaskType.SERVICE_TASK ? "Service" : "Local"));
+            Config.WriteValue("General", "OpenAfterGenerate", this.OpenAfterGenerate.ToString());
+            Config.WriteValue("General", "WorkDirectory", this.WorkDir);
 
 
-            Config.WriteValue("Task_TCP", "BufferSize", _dispatcherSettings.BufferSize.ToString());
-            Config.WriteValue("Task_TCP", "Limit", _dispatcherSettings.Limit.ToString());
-            Config.WriteValue("Task_TCP", "Server", _dispatcherSettings.ServerIP);
-            Config.WriteValue("Task_TCP", "Port", _dispatcherSettings.ServerPort.ToString());
-            Config.WriteValue("Task_Service", "Server", _dispatcherSettings.ServiceIP);
-            Config.WriteValue("Task_Service", "Port", _dispatcherSettings.ServicePort.ToString());
+            Config.WriteValue("Task_TCP", "BufferSize", this.BufferSize.ToString());
+            Config.WriteValue("Task_TCP", "Limit", this.Limit.ToString());
+            Config.WriteValue("Task_TCP", "Server", this.ServerIP);
+            Config.WriteValue("Task_TCP", "Port", this.ServerPort.ToString());
+            Config.WriteValue("Task_Service", "Server", this.ServiceIP);
+            Config.WriteValue("Task_Service", "Port", this.ServicePort.ToString());
         }
 
         public void Createsettings()

@@ -159,9 +159,11 @@ namespace ReportPool.Core.Dispatcher
                         {
                             Trace.WriteLine("PoolDispatcher>>> ЧИТАЕМ ЗАДАЧУ...");
 
-                            // читаем задачу
+                            // читаем задачу, пока клиент не закончит передачу
                             byte[] dataBuffer = new byte[DispatcherSettings.Current.BufferSize];
-                            networkStream.Read(dataBuffer, 0, dataBuffer.Length);
+                            int total = 0, read;
+                            while (total < dataBuffer.Length && (read = networkStream.Read(dataBuffer, total, dataBuffer.Length - total)) > 0)
+                                total += read;
 
                             Trace.WriteLine("PoolDispatcher>>> СЧИТАЛИ...");
 
@@ -286,6 +288,7 @@ namespace ReportPool.Core.Dispatcher
 
                 Trace.WriteLine("Сервер запущен, прослушивается порт " + DispatcherSettings.Current.ServerPort );
 
+                isListening = true;
                 this.threads = new List<Thread>(DispatcherSettings.Current.Limit);
 
                 for (int i = 0; i < DispatcherSettings.Current.Limit; i++)
@@ -311,7 +314,12 @@ namespace ReportPool.Core.Dispatcher
        
         void TimerCallback(object state)
         {
-            foreach (ITask task in tasks)
+            ITask[] current;
+            lock (syncRoot)
+            {
+                current = tasks.ToArray();
+            }
+            foreach (ITask task in current)
             {
                 TCPTask tcpTask = task as TCPTask;
                 if(tcpTask!= null && task.Status == ReportStatus.REMOTE_EXECUTING)
@@ -326,10 +334,11 @@ namespace ReportPool.Core.Dispatcher
             isListening = false;
             server.Stop();
             if(timer != null) timer.Dispose();
-            foreach ( Thread thread in threads)
-            {
-                thread.Abort();
-            }
+            if (threads != null)
+                foreach ( Thread thread in threads)
+                {
+                    thread.Abort();
+                }
         }
     }
 }

@@ -30,6 +30,8 @@ namespace ReportPool.Core.Dispatcher.Tasks
 		{
 		    Logger.Info(Utilities.GetTaskString(task));
 			task.ThreadReport = Thread.CurrentThread;
+			if (task.Status == ReportStatus.CANCELED)
+				return task;
 
 			Repmaker oRepmaker = new Repmaker();
 			DataSet ReportTemplate = new DataSet();
@@ -191,6 +193,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
 				System.Diagnostics.Trace.WriteLine("Не удалось получить результат выполнения задачи.");
 				throw new ApplicationException("Не удалось получить результат выполнения задачи.");
 			}
+			task.ThreadReport = null;
 
 			if (task.Status == ReportStatus.CANCELED)
 				return;
@@ -267,7 +270,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
 			{
 				if (!string.IsNullOrEmpty(task.ReportTemplateQuery))
 				{
-					string sTemName = task.ReportTemplateQuery.Substring(task.ReportTemplateQuery.IndexOf("'"));
+					string sTemName = task.ReportTemplateQuery.Substring(Math.Max(0, task.ReportTemplateQuery.IndexOf("'")));
 					task.ProtocolAppend(string.Format(">>> {0}: Загрузка шаблона {1} из Базы Данных...", DateTime.Now, sTemName));
 					try
 					{
@@ -278,7 +281,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
 						Logger.Error("Критическая ошибка при запросе шаблона из Базы Данных:", ex);
 						int firstIndex = task.ReportTemplateQuery.IndexOf("'");
 						int lastIndex = task.ReportTemplateQuery.LastIndexOf("'");
-						task.ProtocolAppend("Критическая ошибка при запросе шаблона из Базы Данных:", "Ошибка в структуре шаблона " + task.ReportTemplateQuery.Substring(firstIndex, lastIndex - firstIndex + 1));
+						task.ProtocolAppend("Критическая ошибка при запросе шаблона из Базы Данных:", "Ошибка в структуре шаблона " + (firstIndex < 0 ? task.ReportTemplateQuery : task.ReportTemplateQuery.Substring(firstIndex, lastIndex - firstIndex + 1)));
 						task.Path = new List<string> { "#TEMPLATE_DAMAGED" };
 						task.FinishTime = DateTime.Now;
 						task.ChangeStatus(ReportStatus.ERROR);

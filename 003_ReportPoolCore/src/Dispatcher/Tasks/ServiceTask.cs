@@ -17,7 +17,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
 {
     class ServiceTask: AbstractTask
     {
-        static System.Collections.Hashtable hashtable;
+        static System.Collections.Hashtable hashtable = Hashtable.Synchronized(new Hashtable());
 
         public ServiceTask(TaskTemplate template)
             : base(template)
@@ -48,7 +48,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
                 if (task.repMode.ToLower() == "html") repmaker.reportType = 4;
                 ReportParams reportParams = new ReportParams()
                 {
-                    RepType = 1,
+                    RepType = repmaker.reportType,
                     SqlTemplate = task.ReportTemplateQuery,
                     SqlData = task.ReportDataQuery,
                     SqlNastr = task.UserSettingsQuery,
@@ -121,6 +121,10 @@ namespace ReportPool.Core.Dispatcher.Tasks
                         }
 
                     }
+                }
+                finally
+                {
+                    hashtable.Remove(task.ID);
                 }
 
                 task.FinishTime = DateTime.Now;
@@ -222,12 +226,22 @@ namespace ReportPool.Core.Dispatcher.Tasks
          {
              if (hashtable == null) return;
 
-             ICollection ic = hashtable.Keys;
+             ICollection ic;
+             lock (hashtable.SyncRoot)
+             {
+                 ic = new ArrayList(hashtable.Keys);
+             }
 
              foreach (Guid id in ic)
              {
                  ReportMaker reportMaker = (ReportMaker)hashtable[id];
-                 reportMaker.BreakReportGenerating();
+                 try
+                 {
+                     if (reportMaker != null) reportMaker.BreakReportGenerating();
+                 }
+                 catch
+                 {
+                 }
                  reportMaker = null;
              }
          }

@@ -45,11 +45,14 @@ namespace ReportPool.Core.Dispatcher.Tasks
 						byte[] data = Utilities.GetBytes(task);
 						// отправим задачу на сервер
 						stream.Write(data, 0, data.Length);
+						client.Client.Shutdown(SocketShutdown.Send);
 						System.Diagnostics.Trace.WriteLine("CLIENT>>>> НОВАЯ ЗАДАЧА ОТПРАВЛЕНА...ОЖИДАЕМ ПОДТВЕРЖДЕНИЯ");
 
 						// тут мы ждем подтверждения о принятии нашего запроса на задачу
 						data = new byte[DispatcherSettings.Current.BufferSize];
-						var i = stream.Read(data, 0, data.Length); // слушаем ответ от сервера
+						int i = 0, read; // слушаем ответ от сервера, пока он не закроет соединение
+						while (i < data.Length && (read = stream.Read(data, i, data.Length - i)) > 0)
+							i += read;
 
 						// если байтов пришел 0, то что-то тут не так!
 						// необходимо выполняем проверку на этой стороне
@@ -99,6 +102,12 @@ namespace ReportPool.Core.Dispatcher.Tasks
 				MessageBox.Show(string.Format("Ошибка при выполнении задачи: \r\n{0}", ex), @"Ошибка",
 								MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}
+			catch (ApplicationException ex)
+			{
+				task.ProtocolAppend(ex.Message, ex.InnerException == null ? null : ex.InnerException.Message);
+				if (task.Status != ReportStatus.ERROR)
+					task.ChangeStatus(ReportStatus.ERROR);
+			}
 		}
 		public void CheckStatus()
 		{
@@ -116,11 +125,14 @@ namespace ReportPool.Core.Dispatcher.Tasks
 
 						// теперь эти байты нужно отправить через поток наверх
 						stream.Write(data, 0, data.Length);
+						client.Client.Shutdown(SocketShutdown.Send);
 						System.Diagnostics.Trace.WriteLine("CLIENT>>>> ЗАДАЧА ВЫСЛАНА...ЖДЕМ ОТВЕТ");
 
 						// тут мы ждем подтверждения о принятии нашего запроса на задачу
 						data = new byte[DispatcherSettings.Current.BufferSize];
-						var i = stream.Read(data, 0, data.Length); // слушаем ответ от сервера
+						int i = 0, read; // слушаем ответ от сервера, пока он не закроет соединение
+						while (i < data.Length && (read = stream.Read(data, i, data.Length - i)) > 0)
+							i += read;
 
 						// если байтов пришел 0, то что-то тут не так!
 						// необходимо выполяем проверку на этой стороне
@@ -166,6 +178,12 @@ namespace ReportPool.Core.Dispatcher.Tasks
 				ChangeStatus(ReportStatus.ERROR);
 				MessageBox.Show(string.Format("Ошибка при проверке состояния задачи: \r\n{0}", ex), @"Ошибка",
 								MessageBoxButtons.OK, MessageBoxIcon.Error);
+			}
+			catch (ApplicationException ex)
+			{
+				ProtocolAppend(ex.Message, ex.InnerException == null ? null : ex.InnerException.Message);
+				if (Status != ReportStatus.ERROR)
+					ChangeStatus(ReportStatus.ERROR);
 			}
 			System.Diagnostics.Trace.WriteLine("CLIENT>>>> ЗАКОНЧИЛИ ПРОВЕРКУ СТАТУСА...");
 		}
