@@ -73,9 +73,7 @@ namespace Tests
         public void ReportMaker_writes_the_files_it_is_sent_within_the_folder()
         {
             int port = TestSettings.FreePort();
-            ServiceHost host = new ServiceHost(typeof(FilesService));
-            host.AddServiceEndpoint(typeof(IRepmakerService), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + port + "/RepmakerService");
-            host.Open();
+            ServiceHost host = FilesService.Start(port);
             try
             {
                 ReportMaker reportMaker = new ReportMaker(new ConnectionParams("localhost", port));
@@ -112,9 +110,7 @@ namespace Tests
         public void A_service_task_sends_its_report_mode_and_its_ID_can_run_again()
         {
             int port = TestSettings.FreePort();
-            ServiceHost host = new ServiceHost(typeof(FilesService));
-            host.AddServiceEndpoint(typeof(IRepmakerService), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + port + "/RepmakerService");
-            host.Open();
+            ServiceHost host = FilesService.Start(port);
             try
             {
                 TestSettings.Use("[General]\nWorkMode=Service\nWorkDirectory=out\n[Task_Service]\nServer=localhost\nPort=" + port + "\n");
@@ -140,6 +136,14 @@ namespace Tests
             public static Dictionary<string, byte[]>[] Reply;
 
             public static ReportParams Received;
+
+            public static ServiceHost Start(int port)
+            {
+                ServiceHost host = new ServiceHost(typeof(FilesService));
+                host.AddServiceEndpoint(typeof(IRepmakerService), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + port + "/RepmakerService");
+                host.Open();
+                return host;
+            }
 
             public bool Connect(ClientInfo clientInfo) { return true; }
 

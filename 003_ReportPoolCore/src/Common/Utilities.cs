@@ -125,6 +125,18 @@ namespace ReportPool.Core.Common
             }
         }
 
+        /// <summary>
+        /// Reads into the buffer until the other side ends its sending or the buffer is full;
+        /// returns the number of bytes read.
+        /// </summary>
+        public static int ReadToEnd(Stream stream, byte[] buffer)
+        {
+            int total = 0, read;
+            while (total < buffer.Length && (read = stream.Read(buffer, total, buffer.Length - total)) > 0)
+                total += read;
+            return total;
+        }
+
         public static ITask GetTask(byte[] buffer)
         {
             using (MemoryStream stream = new MemoryStream(buffer.Length))

@@ -161,9 +161,7 @@ namespace ReportPool.Core.Dispatcher
 
                             // читаем задачу, пока клиент не закончит передачу
                             byte[] dataBuffer = new byte[DispatcherSettings.Current.BufferSize];
-                            int total = 0, read;
-                            while (total < dataBuffer.Length && (read = networkStream.Read(dataBuffer, total, dataBuffer.Length - total)) > 0)
-                                total += read;
+                            Utilities.ReadToEnd(networkStream, dataBuffer);
 
                             Trace.WriteLine("PoolDispatcher>>> СЧИТАЛИ...");
 

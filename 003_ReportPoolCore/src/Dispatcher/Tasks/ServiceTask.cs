@@ -83,11 +83,6 @@ namespace ReportPool.Core.Dispatcher.Tasks
 
                         using (reportMaker = new ReportMaker(connectionParams))
                         {
-                            if (hashtable == null)
-                            {
-                                hashtable = new Hashtable();
-                            }
-
                             hashtable.Add(task.ID, reportMaker);
                             task.ChangeStatus(ReportStatus.REMOTE_EXECUTING);
 
@@ -224,8 +219,6 @@ namespace ReportPool.Core.Dispatcher.Tasks
 
          public static void StopAllTask()
          {
-             if (hashtable == null) return;
-
              ICollection ic;
              lock (hashtable.SyncRoot)
              {

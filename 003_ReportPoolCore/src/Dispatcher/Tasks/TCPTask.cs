@@ -50,9 +50,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
 
 						// тут мы ждем подтверждения о принятии нашего запроса на задачу
 						data = new byte[DispatcherSettings.Current.BufferSize];
-						int i = 0, read; // слушаем ответ от сервера, пока он не закроет соединение
-						while (i < data.Length && (read = stream.Read(data, i, data.Length - i)) > 0)
-							i += read;
+						var i = Utilities.ReadToEnd(stream, data); // слушаем ответ от сервера, пока он не закроет соединение
 
 						// если байтов пришел 0, то что-то тут не так!
 						// необходимо выполняем проверку на этой стороне
@@ -130,9 +128,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
 
 						// тут мы ждем подтверждения о принятии нашего запроса на задачу
 						data = new byte[DispatcherSettings.Current.BufferSize];
-						int i = 0, read; // слушаем ответ от сервера, пока он не закроет соединение
-						while (i < data.Length && (read = stream.Read(data, i, data.Length - i)) > 0)
-							i += read;
+						var i = Utilities.ReadToEnd(stream, data); // слушаем ответ от сервера, пока он не закроет соединение
 
 						// если байтов пришел 0, то что-то тут не так!
 						// необходимо выполяем проверку на этой стороне
