@@ -68,10 +68,10 @@ namespace Allabex.WCF.RepmakerService.Client
 
         protected bool disposed = false;
 
-        public ReportMaker(ConnectionParams сonnParams)
+        public ReportMaker(ConnectionParams connParams)
         {
-            ConnectionParams = сonnParams;
-            ConnectionParams.Binding = CreateTcpBinding(сonnParams);
+            ConnectionParams = connParams;
+            ConnectionParams.Binding = CreateTcpBinding(connParams);
             if (string.IsNullOrEmpty(ConnectionParams.VirtualPage))
                 ConnectionParams.VirtualPage = "RepmakerService";
             string address = ConnectionParams.AddressAsString;
@@ -106,7 +106,7 @@ namespace Allabex.WCF.RepmakerService.Client
             ((IDisposable)this).Dispose();
         }
 
-        private NetTcpBinding CreateTcpBinding(ConnectionParams сonnParams)
+        private NetTcpBinding CreateTcpBinding(ConnectionParams connParams)
         {
             NetTcpBinding tcpBinding = new NetTcpBinding();
             tcpBinding.Name = "RepmakerService";
@@ -122,7 +122,7 @@ namespace Allabex.WCF.RepmakerService.Client
             tcpBinding.ReaderQuotas.MaxStringContentLength = Int32.MaxValue;
 
             tcpBinding.Security.Mode = SecurityMode.None;
-            tcpBinding.SendTimeout = TimeSpan.FromSeconds(сonnParams.TimeOut);
+            tcpBinding.SendTimeout = TimeSpan.FromSeconds(connParams.TimeOut);
 
             return tcpBinding;
         }

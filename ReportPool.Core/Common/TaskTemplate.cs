@@ -141,11 +141,11 @@ namespace ReportPool.Core.Common
             _repMode = repMode;
         }
         public TaskTemplate(string connectionString, string dataQuery, string reportUserTemplate,
-           string settingQuery, DataTable userSettingsTable, System.Guid guid, string repMode)
+           string reportTemplateQuery, DataTable userSettingsTable, System.Guid guid, string repMode)
         {
             _userSettingsTable = userSettingsTable;
             _dataQuery = dataQuery;
-            _reportTemplateQuery = settingQuery;
+            _reportTemplateQuery = reportTemplateQuery;
             _reportUserTemplate = reportUserTemplate;
             _guid = guid;
             _connectionString = connectionString;

@@ -149,15 +149,15 @@ namespace ReportPool.Core.Common
             }
         }
 
-        public static string ReadRegisrty(string key)
+        public static string ReadRegistry(string key)
         {
             string val = "";
             // Both keys are opened read-only, as only a read is needed, and closed once read.
-            RegistryKey localMachine = Registry.LocalMachine.OpenSubKey("Software");
-            if(localMachine != null)
+            RegistryKey softwareKey = Registry.LocalMachine.OpenSubKey("Software");
+            if(softwareKey != null)
             {
-                RegistryKey registryKey = localMachine.OpenSubKey("AllaBex");
-                localMachine.Close();
+                RegistryKey registryKey = softwareKey.OpenSubKey("AllaBex");
+                softwareKey.Close();
                 if (registryKey != null)
                 {
                     object obj = registryKey.GetValue(key);

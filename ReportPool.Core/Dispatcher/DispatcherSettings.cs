@@ -127,7 +127,7 @@ namespace ReportPool.Core.Dispatcher
                         _dispatcherSettings.OpenAfterGenerate = false;
                     }
 
-					string strPath = ReportPool.Core.Common.Utilities.ReadRegisrty("RM_LOG_PATH");
+					string strPath = ReportPool.Core.Common.Utilities.ReadRegistry("RM_LOG_PATH");
 
 					if (String.IsNullOrEmpty(strPath))
 					{

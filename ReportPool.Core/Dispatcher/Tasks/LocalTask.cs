@@ -23,8 +23,8 @@ namespace ReportPool.Core.Dispatcher.Tasks
 		{
 			StartTime = System.DateTime.Now;
 			ChangeStatus(ReportStatus.STARTING);
-			CallRepmaker an = StartReport;
-			an.BeginInvoke(this, FinishedGeneration, null);
+			CallRepmaker callRepmaker = StartReport;
+			callRepmaker.BeginInvoke(this, FinishedGeneration, null);
 		}
 		private ITask StartReport(ITask task)
 		{
@@ -144,7 +144,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
 
 				task.ProtocolAppend(string.Format(">>> {0}: Начало расчёта отчёта...", DateTime.Now));
 
-				var ar = oRepmaker.ReportGenerate(ReportTemplate, dsData,
+				var paths = oRepmaker.ReportGenerate(ReportTemplate, dsData,
 					task.UserSettingsTable,
 					DispatcherSettings.Current.WorkDir,
 					task.ReportTemplateQuery);
@@ -160,7 +160,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
 					task.ProtocolAppend(">>> Во время расчёта отчёта ошибок не обнаружено.");
 				}
 
-				task.Path = ar;
+				task.Path = paths;
 				task.FinishTime = DateTime.Now;
 			}
 			catch (Exception ex)
@@ -180,14 +180,14 @@ namespace ReportPool.Core.Dispatcher.Tasks
 				System.Diagnostics.Trace.WriteLine("Не удалось получить результат выполнения задачи.");
 				throw new ApplicationException("Не удалось получить результат выполнения задачи.");
 			}
-			var an = (CallRepmaker)result.AsyncDelegate;
-			if (an == null)
+			var callRepmaker = (CallRepmaker)result.AsyncDelegate;
+			if (callRepmaker == null)
 			{
 				System.Diagnostics.Trace.WriteLine("Не удалось получить результат выполнения задачи.");
 				throw new ApplicationException("Не удалось получить результат выполнения задачи.");
 			}
 
-			ITask task = an.EndInvoke(ar);
+			ITask task = callRepmaker.EndInvoke(ar);
 			if (task == null)
 			{
 				System.Diagnostics.Trace.WriteLine("Не удалось получить результат выполнения задачи.");
@@ -209,8 +209,8 @@ namespace ReportPool.Core.Dispatcher.Tasks
 			FinishTime = System.DateTime.Now;
 			ChangeStatus(ReportStatus.CANCELED);
 
-			CallRepmaker cm = StopReport;
-			cm.BeginInvoke(this, StopGeneration, null);
+			CallRepmaker callRepmaker = StopReport;
+			callRepmaker.BeginInvoke(this, StopGeneration, null);
 		}
 		private static ITask StopReport(ITask task)
 		{

@@ -145,16 +145,16 @@ namespace ReportPool.Core.Dispatcher.Tasks
                  throw new ApplicationException("Не удалось получить результат выполнения задачи.");
              }
 
-             var del = (CallRepmakerService)result.AsyncDelegate;
+             var callRepmakerService = (CallRepmakerService)result.AsyncDelegate;
 
-             if (del == null)
+             if (callRepmakerService == null)
              {
                  Trace.WriteLine("Не удалось получить результат выполнения задачи.");
                  throw new ApplicationException("Не удалось получить результат выполнения задачи.");
              }
 
 
-             ITask task = del.EndInvoke(ar);
+             ITask task = callRepmakerService.EndInvoke(ar);
 
              if (task == null)
              {

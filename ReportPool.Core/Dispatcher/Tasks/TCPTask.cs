@@ -23,8 +23,8 @@ namespace ReportPool.Core.Dispatcher.Tasks
 			ChangeStatus(ReportStatus.STARTING);
 
 			//Начинаем выполнять задачу
-			CallRepmakerTCP cr = StartReport;
-			cr.BeginInvoke(this, null, null);
+			CallRepmakerTCP callRepmakerTCP = StartReport;
+			callRepmakerTCP.BeginInvoke(this, null, null);
 		}
 		private static void StartReport(ITask task)
 		{
