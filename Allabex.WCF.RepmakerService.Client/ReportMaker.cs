@@ -138,7 +138,7 @@ namespace Allabex.WCF.RepmakerService.Client
                     throw new Exception("Сервис не вернул данные.");
                 return CreateReportFiles(reportFiles, outDir);
             }
-            catch (Exception e) { throw new Exception(String.Format("Ошибка генерации отчета."), e); }
+            catch (Exception e) { throw new Exception("Ошибка генерации отчета.", e); }
         }
 
         public void BreakReportGenerating()

@@ -36,7 +36,7 @@ namespace ReportPool.Core.Common
             _reportSystemTemplate = commands.FileSystemTemplate ?? "";
             _nameReport = commands.ReportName??"";
             _userSettingsQuery = commands.SqlNastrQuery ?? "";
-            if (commands.ID == new Guid("00000000-0000-0000-0000-000000000000"))
+            if (commands.ID == Guid.Empty)
             {
                 _guid = System.Guid.NewGuid();
             }

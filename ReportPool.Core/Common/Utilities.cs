@@ -120,8 +120,7 @@ namespace ReportPool.Core.Common
             using (MemoryStream stream = Serialize(task))
             {
                 // ToArray returns just the XML written, without the stream's unused capacity.
-                byte[] bytes = stream.ToArray();
-                return bytes;
+                return stream.ToArray();
             }
         }
 
@@ -144,8 +143,7 @@ namespace ReportPool.Core.Common
                 stream.Write(buffer, 0, buffer.Length);
                 // Always deserializes as TCPTask, whatever ITask type was serialized; if the
                 // result is not an ITask, the "as" cast gives null instead of throwing.
-                ITask task = Deserialize(stream, typeof(TCPTask)) as ITask;
-                return task;
+                return Deserialize(stream, typeof(TCPTask)) as ITask;
             }
         }
 

@@ -1,6 +1,7 @@
 namespace ReportPool.Core.Dispatcher
 {
     using System;
+    using Allabex.WCF.RepmakerService.Client;
 
     public class DispatcherSettings
     {
@@ -107,14 +108,14 @@ namespace ReportPool.Core.Dispatcher
 
                     _dispatcherSettings.ServiceIP = Config.ReadValue("Task_Service", "Server", "127.0.0.1");
 
-                    value = Config.ReadValue("Task_Service", "Port", "12347");
+                    value = Config.ReadValue("Task_Service", "Port", ConnectionParams.DEFAULT_PORT.ToString());
                     try
                     {
                         _dispatcherSettings.ServicePort = Convert.ToInt32(value);
                     }
                     catch (Exception)
                     {
-                        _dispatcherSettings.ServicePort = 12347;
+                        _dispatcherSettings.ServicePort = ConnectionParams.DEFAULT_PORT;
                     }
 
                     value = Config.ReadValue("General", "OpenAfterGenerate", "True");

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Xml;
 using Allabex.Repmaker;
 using Allabex.WCF.Common;
+using Allabex.WCF.RepmakerService.Client;
 using Allabex.WCF.RepmakerService.Client.Repmaker;
 using Allabex.WCF.RepmakerService.Common;
 using Microsoft.ApplicationBlocks.Data;
@@ -67,7 +68,7 @@ namespace RepmakerService
         /// </summary>
         static void Main(string[] args)
         {
-            ServiceHost host = Start(args.Length > 0 ? args[0] : "localhost", args.Length > 1 ? int.Parse(args[1]) : 12347);
+            ServiceHost host = Start(args.Length > 0 ? args[0] : ConnectionParams.DEFAULT_SERVER, args.Length > 1 ? int.Parse(args[1]) : ConnectionParams.DEFAULT_PORT);
             Console.WriteLine("Listening at {0}", host.Description.Endpoints[0].Address);
             Thread.Sleep(Timeout.Infinite);
         }

@@ -40,8 +40,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
 
             try
             {
-                Repmaker repmaker;
-                repmaker = new Repmaker();
+                Repmaker repmaker = new Repmaker();
                 if (task.repMode.ToLower() == "excel") repmaker.reportType = 1; 
                 if (task.repMode.ToLower() == "openoffice") repmaker.reportType = 2;
                 if (task.repMode.ToLower() == "textfile") repmaker.reportType = 3;
