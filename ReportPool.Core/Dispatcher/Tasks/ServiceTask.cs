@@ -17,7 +17,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
 {
     class ServiceTask: AbstractTask
     {
-        static System.Collections.Hashtable hashtable = Hashtable.Synchronized(new Hashtable());
+        static System.Collections.Hashtable reportMakers = Hashtable.Synchronized(new Hashtable());
 
         public ServiceTask(TaskTemplate template)
             : base(template)
@@ -82,7 +82,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
 
                         using (reportMaker = new ReportMaker(connectionParams))
                         {
-                            hashtable.Add(task.ID, reportMaker);
+                            reportMakers.Add(task.ID, reportMaker);
                             task.ChangeStatus(ReportStatus.REMOTE_EXECUTING);
 
                             reportMaker.ReportGenerated += delegate(object sender, CallbackEventArgs args)
@@ -118,7 +118,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
                 }
                 finally
                 {
-                    hashtable.Remove(task.ID);
+                    reportMakers.Remove(task.ID);
                 }
 
                 task.FinishTime = DateTime.Now;
@@ -180,7 +180,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
 
          private static ITask StopReport(ITask task)
          {
-             ReportMaker reportMaker = (ReportMaker)hashtable[task.ID];
+             ReportMaker reportMaker = (ReportMaker)reportMakers[task.ID];
 
              if (reportMaker != null)
              {
@@ -204,7 +204,7 @@ namespace ReportPool.Core.Dispatcher.Tasks
                  {
                  }
                  reportMaker = null;
-                 hashtable.Remove(task.ID);
+                 reportMakers.Remove(task.ID);
              }
 
 
@@ -218,15 +218,15 @@ namespace ReportPool.Core.Dispatcher.Tasks
 
          public static void StopAllTask()
          {
-             ICollection ic;
-             lock (hashtable.SyncRoot)
+             ICollection ids;
+             lock (reportMakers.SyncRoot)
              {
-                 ic = new ArrayList(hashtable.Keys);
+                 ids = new ArrayList(reportMakers.Keys);
              }
 
-             foreach (Guid id in ic)
+             foreach (Guid id in ids)
              {
-                 ReportMaker reportMaker = (ReportMaker)hashtable[id];
+                 ReportMaker reportMaker = (ReportMaker)reportMakers[id];
                  try
                  {
                      if (reportMaker != null) reportMaker.BreakReportGenerating();
